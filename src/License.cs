@@ -572,7 +572,7 @@ namespace TalroVel.MiForms
 				else
 					_AllowDataRep = false;
 
-				if( GetNodeValue( xeRoot, "/License/LicenseDetails/MiFormsAllowed" ) == "0" )
+				if( GetNodeValue( xeRoot, "/License/LicenseDetails/FormsAllowed" ) == "0" )
 					_AllowForms = false;
 
 				_strSignature = GetNodeValue( xeRoot, "/License/Signature" );
